@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using RoR2;
 using UnityEngine;
 
 namespace KatarinaMod.Modules

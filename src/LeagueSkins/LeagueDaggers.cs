@@ -21,7 +21,7 @@ namespace KatarinaMod.Modules.LeagueSkins
         private static readonly Vector3 FbxToMesh = new Vector3(-0.01f, 0.01f, 0.01f);
 
         // Skins whose dagger material comes from the asset bundle
-        private static readonly Dictionary<string, KeyValuePair<int, string>> BundleSkins =
+        internal static readonly Dictionary<string, KeyValuePair<int, string>> BundleSkins =
             new Dictionary<string, KeyValuePair<int, string>>
             {
                 { "MERCENARY_KATARINA_NAME", new KeyValuePair<int, string>(1, "mercenaryMat") },

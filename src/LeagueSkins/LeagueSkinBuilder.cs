@@ -79,7 +79,8 @@ namespace KatarinaMod.Modules.LeagueSkins
                 baseSkeleton = LeagueSkeleton.Read(skeletonBytes);
             }
 
-            BaseWeightSource weightSource = null;
+            // Extra-joint weights are taken from the base body only on the direct (non-shadow) path.
+            BaseWeightSource weightSource = !UseShadowSkeleton && TransferExtraBoneWeights ? BaseWeightSource.Create(baseSkeleton, bodyModel, bodyRenderer) : null;
             Behaviour[] baseBodyDynamics = DynamicBones.Existing(bodyModel);
             Behaviour[] baseDisplayDynamics = DynamicBones.Existing(displayModel);
             // The first base renderer's material serves as the template for every part material.
@@ -274,8 +275,9 @@ namespace KatarinaMod.Modules.LeagueSkins
                     jointTargets[joint] = bodyBones[boneName];
                     // When the skin's rest rotation differs from the base by more than
                     // MaxRotationRebind, a full rebind would twist the geometry. Only the
-                    // difference between the two rest positions is applied instead.
-                    if (Quaternion.Angle(baseRest.rotation, skinRest.rotation) > MaxRotationRebind)
+                    // difference between the two rest positions is applied instead. Without
+                    // AlignBindPose the skin keeps its own bind pose.
+                    if (AlignBindPose && Quaternion.Angle(baseRest.rotation, skinRest.rotation) > MaxRotationRebind)
                     {
                         Vector3 offset = (Vector3)baseRest.GetColumn(3) - (Vector3)skinRest.GetColumn(3);
                         jointMatrices[joint] = leagueToRenderer * Matrix4x4.Translate(offset);
@@ -285,7 +287,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                         // Takes a vertex from the skin's joint space into the base rest pose, then
                         // into renderer space. Here the vertex is moved onto Katarina's pose
                         // before it is bound to her bone.
-                        jointMatrices[joint] = leagueToRenderer * baseRest * skinRest.inverse;
+                        jointMatrices[joint] = AlignBindPose ? leagueToRenderer * baseRest * skinRest.inverse : leagueToRenderer;
                     }
                 }
                 else
@@ -295,7 +297,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                 }
             }
 
-            ShadowRig rig = ShadowRig.Create(definition, skeleton, baseSkeleton, bodyBones, baseBindposes, rendererTransform, leagueToRenderer, fallback);
+            ShadowRig rig = !UseShadowSkeleton ? null : ShadowRig.Create(definition, skeleton, baseSkeleton, bodyBones, baseBindposes, rendererTransform, leagueToRenderer, fallback);
 
             List<GameObject> displayParts = new List<GameObject>();
             BuiltLeagueSkin built = new BuiltLeagueSkin { definition = definition };
@@ -588,7 +590,7 @@ namespace KatarinaMod.Modules.LeagueSkins
 
             // Swapping the last two indices reverses each triangle's winding. Any trailing indices
             // that do not form a full triangle are left as they are.
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            for (int i = 0; ReverseWinding && i + 2 < triangles.Length; i += 3)
             {
                 int swap = triangles[i + 1];
                 triangles[i + 1] = triangles[i + 2];
@@ -723,7 +725,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                 boneWeights[v] = ToBoneWeight(ids, weights, used);
             }
 
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            for (int i = 0; ReverseWinding && i + 2 < triangles.Length; i += 3)
             {
                 int swap = triangles[i + 1];
                 triangles[i + 1] = triangles[i + 2];

@@ -322,7 +322,7 @@ namespace KatarinaMod.Modules.LeagueSkins
             foreach (DynamicChainDefinition chain in definition.dynamicChains)
             {
                 int chainRoot = Array.IndexOf(names, chain.root);
-                if (chainRoot < 0 || !side.bones[chainRoot]) { continue; }
+                if (!LeagueSkinBuilder.EnableDynamicBones || chainRoot < 0 || !side.bones[chainRoot]) { continue; }
                 Behaviour spring = DynamicBones.Add(model, side.bones[chainRoot], chain, modelBones, bindposesByName, leagueToRenderer);
                 if (spring) { dynamics.Add(spring); }
             }
