@@ -87,6 +87,19 @@ namespace KatarinaMod.Tests
         }
 
         [Fact]
+        public void FilledPointsLeanTowardTheNearerMeasuredPoint()
+        {
+            // Segments 0 to 2 of the outer ring miss; segment 95 reads 0.1 and segment 3 reads 0.3,
+            // so segment 0 is filled a quarter of the way: 0.15, and 0.153 after the blur.
+            Box(-5f, 2.8f, -5f, 5f, 0f);
+            Box(2.8f, 5f, -5f, -0.1f, 0.1f);
+            Box(2.8f, 5f, 0.45f, 5f, 0.3f);
+            GameObject indicator = Indicator(DaggerGroundIndicator.Create(new Vector3(0f, 0.5f, 0f), Radius));
+
+            Assert.Equal(0.153125f + Lift, Disc(indicator)[OuterSegment0].y, 4);
+        }
+
+        [Fact]
         public void RingsAreBlurredAroundTwice()
         {
             // A lone raised sample at the outer ring's segment 0 spreads 6/16, 4/16, 1/16.

@@ -20,12 +20,14 @@ using Object = UnityEngine.Object;
 
 namespace KatarinaMod.Tests
 {
-    // The mod started once, as the mod loader starts it, for every test that needs it.
+    // The mod started once, as the mod loader starts it, before any test: the code keeps static caches
+    // (the landed dagger's indicator, the effects' assets) that must be built with the mod's assets loaded.
     internal static class Session
     {
         internal static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "KatarinaModTests-" + Guid.NewGuid().ToString("N"));
         private static bool started;
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Start()
         {
             if (started)
@@ -33,6 +35,9 @@ namespace KatarinaMod.Tests
                 return;
             }
             started = true;
+            // A player's own setting in the plugin's config file.
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllText(Path.Combine(ConfigFolder, KatarinaPlugin.MODUID + ".cfg"), "[Q - Bouncing Blade]\nDamage coefficient = 2.5\n");
             Paths.ConfigPath = ConfigFolder;
             Chainloader.LoadPlugins(typeof(KatarinaPlugin).Assembly);
         }
@@ -241,8 +246,7 @@ namespace KatarinaMod.Tests
             Assert.Equal("LagannDrillRush", q.skillName);
             Assert.Equal(typeof(ThrowDagger), q.activationState.stateType);
             Assert.Contains(typeof(ThrowDagger), ContentManager.entityStateTypes);
-            Assert.Contains("Damage coefficient = 2", File.ReadAllText(Path.Combine(Session.ConfigFolder, KatarinaPlugin.MODUID + ".cfg")));
-            Assert.Equal(Config.bouncingBlades_damageCoefficient.Value, ThrowDagger.damageCoefficient);
+            Assert.Equal(2.5f, ThrowDagger.damageCoefficient);
         }
 
         [Fact]

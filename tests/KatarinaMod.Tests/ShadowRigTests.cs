@@ -166,8 +166,12 @@ namespace KatarinaMod.Tests
             // Vertex 1 was cleared, so a query on it lands on the closest weighted neighbour.
             Assert.Equal(2, source.Nearest(new Vector3(0f, 1.10f, 0.04f)));
             Assert.Equal(0, source.Nearest(new Vector3(0f, 0.95f, 0.04f)));
-            foreach (Vector3 q in new[] { new Vector3(0.2f, 1.2f, 0.3f), new Vector3(-0.3f, 0.4f, -0.2f), new Vector3(0.05f, 1.3f, 0f) })
+            // The search stops on a ring only once nothing beyond it can be nearer: checked
+            // against every weighted vertex for points spread over the body.
+            var random = new System.Random(7);
+            for (int n = 0; n < 300; n++)
             {
+                var q = new Vector3((float)random.NextDouble() * 0.8f - 0.4f, (float)random.NextDouble() * 1.2f + 0.4f, (float)random.NextDouble() * 0.4f - 0.2f);
                 float best = Enumerable.Range(0, source.positions.Length).Where(i => source.weights[i * 4] > 0f)
                     .Min(i => (source.positions[i] - q).sqrMagnitude);
                 Assert.Equal(best, (source.positions[source.Nearest(q)] - q).sqrMagnitude, 6);
