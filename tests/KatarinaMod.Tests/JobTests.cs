@@ -110,12 +110,13 @@ namespace KatarinaMod.Tests
             skins.ApplySkin(Session.SkinIndex(skins.skins, nameToken));
         }
 
-        // Presses Q aimed along the given direction and runs one frame.
+        // Presses Q aimed along the given direction and runs two frames, so at least one fixed step enters
+        // the state.
         private void Press(Vector3 direction)
         {
             katarina.inputBank.aimDirection = direction.normalized;
             katarina.skillLocator.primary.ExecuteIfReady();
-            Session.Run(1f / 60f);
+            Session.Run(2f / 60f);
         }
 
         private ProjectileController ThrowAndLand()
