@@ -99,8 +99,6 @@ namespace RoR2
     {
         private static readonly List<LocalUser> localUsers = new List<LocalUser>();
 
-        public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => localUsers;
-
         public static LocalUser GetFirstLocalUser()
         {
             return localUsers.Count > 0 ? localUsers[0] : null;
