@@ -337,6 +337,12 @@ namespace KatarinaMod.Modules
             {
                 return 3f; // fallback when the projectile has no sphere collider
             }
+            return ScaledRadius(trigger);
+        }
+
+        // The pickup behaviour on the knife picks up over the same radius.
+        internal static float ScaledRadius(SphereCollider trigger)
+        {
             Vector3 scale = trigger.transform.lossyScale;
             // Example: radius 1.5 with scale (2, 1, -3) gives 1.5 × 3 = 4.5. Abs covers mirrored
             // (negative) scale.

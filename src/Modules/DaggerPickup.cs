@@ -38,10 +38,8 @@ namespace KatarinaMod.Modules
             {
                 return;
             }
-            // The trigger's radius at its largest scale axis, as the ground ring shows it.
-            Vector3 scale = trigger.transform.lossyScale;
-            float radius = trigger.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
-            if (Vector3.Distance(owner.footPosition, transform.position) <= radius)
+            // The same radius the ground ring shows.
+            if (Vector3.Distance(owner.footPosition, transform.position) <= DaggerGhostVisibility.ScaledRadius(trigger))
             {
                 PickUp(owner);
             }
