@@ -98,10 +98,10 @@ namespace KatarinaMod.Modules.LeagueSkins
             if (!active)
             {
                 if (siblings == null) { siblings = GetComponents<LeagueShadowSkeleton>(); }
-                // Another skeleton on the same model with visible parts also keeps the base
-                // springs off.
+                // Another enabled skeleton on the same model with visible parts also keeps the
+                // base springs off.
                 for (int i = 0; i < siblings.Length && !active; i++)
-                { if (siblings[i] && siblings[i] != this && siblings[i].PartsVisible()) { active = true; } }
+                { if (siblings[i] && siblings[i] != this && siblings[i].enabled && siblings[i].PartsVisible()) { active = true; } }
             }
             for (int i = 0; i < baseDynamics.Length; i++)
             {
@@ -122,8 +122,9 @@ namespace KatarinaMod.Modules.LeagueSkins
 
         private void OnDisable()
         {
-            // Springs stop while this driver is disabled.
+            // Springs stop while this driver is disabled, and the base springs it held off run again.
             SetDynamics(false);
+            UpdateBaseDynamics(false);
         }
     }
 }

@@ -139,13 +139,13 @@ namespace KatarinaMod.Modules.LeagueSkins
         {
             if (!ReadHeader(d, out int width, out int height, out int format, out bool hasMips)) return null;
             var pixels = Decode(TopLevel(d, format, width, height, hasMips), format, width, height);
-            // Crops the centre square of the wider side, e.g. 128x64 gives 64x64 starting at x =
-            // 32.
-            int size = Math.Min(width, height), x0 = (width - size) / 2;
+            // Crops the centre square of the longer side, e.g. 128x64 gives 64x64 starting at x =
+            // 32, and 64x128 gives 64x64 starting at y = 32.
+            int size = Math.Min(width, height), x0 = (width - size) / 2, y0 = (height - size) / 2;
             var flipped = new Color32[size * size];
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
-                    flipped[(size - 1 - y) * size + x] = pixels[y * width + x0 + x];
+                    flipped[(size - 1 - y) * size + x] = pixels[(y0 + y) * width + x0 + x];
             var icon = new Texture2D(size, size, TextureFormat.RGBA32, false);
             icon.name = name;
             icon.SetPixels32(flipped);

@@ -187,7 +187,7 @@ namespace KatarinaMod.Modules.LeagueVfx
                     new Vector2(uv.xMax, uv.yMax),
                     new Vector2(uv.xMin, uv.yMax),
                 },
-                colors32 = new[] { (Color32)Color.white, Color.white, Color.white, Color.white },
+                colors32 = new Color32[] { Color.white, Color.white, Color.white, Color.white },
                 normals = new[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back },
                 triangles = new[] { 0, 2, 1, 0, 3, 2 },
             };
@@ -426,7 +426,7 @@ namespace KatarinaMod.Modules.LeagueVfx
                     new Vector2(1f, 1f),
                     new Vector2(0f, 1f),
                 },
-                colors32 = new[] { (Color32)Color.white, Color.white, Color.white, Color.white },
+                colors32 = new Color32[] { Color.white, Color.white, Color.white, Color.white },
                 normals = new[] { Vector3.up, Vector3.up, Vector3.up, Vector3.up },
                 triangles = new[] { 0, 2, 1, 0, 3, 2 },
             };

@@ -120,8 +120,14 @@ namespace KatarinaMod.Modules.LeagueVfx
             if (body)
             {
                 // The transform tracks the body's core each frame. The spin is re-placed from it
-                // while the rings and disc stay where they were created.
-                transform.position = ChestPoint(body);
+                // while the rings and disc, its children, are moved back by the same shift so they
+                // stay where they were created.
+                Vector3 shift = ChestPoint(body) - transform.position;
+                transform.position += shift;
+                for (int i = 0; i < elements.Count; i++)
+                {
+                    if (!elements[i].followsBody) elements[i].gameObject.transform.position -= shift;
+                }
             }
 
             float deltaTime = Time.deltaTime;

@@ -59,9 +59,7 @@ namespace UnityEngine
             this.a = a;
         }
 
-        // Explicit here, unlike Unity: with both directions implicit, C# finds no best type for arrays that mix
-        // the two, such as new[] { (Color32)Color.white, Color.white } in the mod.
-        public static explicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
 
         private static byte ToByte(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);

@@ -204,6 +204,14 @@ namespace KatarinaMod.Tests
             Assert.Empty(Object.FindObjectsOfType<DaggerGroundIndicator>());
             Assert.Empty(Object.FindObjectsOfType<DaggerLootBeam>());
             Assert.Empty(Object.FindObjectsOfType<PositionIndicator>());
+
+            // Katarina walks on: the spin follows her, the ring stays where she picked the dagger up.
+            Transform spin = Object.FindObjectsOfType<VoracitySpinEffect>().Single().transform;
+            Vector3 ring = spin.Find("Knife_Edge_Fade").position;
+            katarina.transform.position += Vector3.forward * 5f;
+            Session.Run(1f / 60f);
+            Assert.InRange((spin.Find("Knife_Edge_Fade").position - ring).magnitude, 0f, 0.001f);
+            Assert.Equal(katarina.corePosition.z, spin.Find("Spin").position.z, 3);
         }
 
         [Fact]
@@ -278,6 +286,12 @@ namespace KatarinaMod.Tests
                     // Only the worn skin's springs run, and the base model's own spring stops.
                     Assert.All(model.GetComponents<LeagueShadowSkeleton>(), driver => Assert.Equal(driver.parts.Any(part => part.activeSelf), driver.dynamics.All(spring => spring.enabled)));
                     Assert.False(model.GetComponent<DynamicBone>().enabled);
+                    // A worn skin's driver switched off hands the base model its spring back.
+                    LeagueShadowSkeleton worn = model.GetComponents<LeagueShadowSkeleton>().Single(driver => driver.PartsVisible());
+                    worn.enabled = false;
+                    Session.Run(1f / 60f);
+                    Assert.True(model.GetComponent<DynamicBone>().enabled);
+                    worn.enabled = true;
 
                     skins.ApplySkin(0);
                     Session.Run(1f / 60f);
