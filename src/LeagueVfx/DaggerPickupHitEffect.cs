@@ -177,14 +177,13 @@ namespace KatarinaMod.Modules.LeagueVfx
 			Particle cross = Add("Flash_Add", slashArcMaterials, quadMesh, Facing.Flat);
 			cross.position = position + Vector3.up * (20f * unit);
 			cross.direction = forward;
-			// The lifetime of 0.3 reuses the feather constant's value. After the stretch the flash
-			// lasts 0.45 s.
-			cross.life = ErosionFeather;
+			// After the stretch the flash lasts 0.45 s.
+			cross.life = 0.3f;
 			cross.size = new Vector2(180f, 180f) * unit;
 			cross.scaleTimes = new[] { 0f, 0.1f, 1f };
 			cross.scaleX = new[] { 0.2f, 1.4f, 0.7f };
 			cross.scaleY = cross.scaleX;
-			cross.colorTimes = new[] { 0f, ErosionFeather, 1f };
+			cross.colorTimes = new[] { 0f, 0.3f, 1f };
 			cross.colors = new[]
 			{
 				new Color(1f, 1f, 1f, 1f),
@@ -199,8 +198,8 @@ namespace KatarinaMod.Modules.LeagueVfx
 			star.roll = Random.Range(0f, 360f);
 			star.life = 0.35f;
 			star.size = new Vector2(400f, 400f) * unit;
-			star.scaleTimes = new[] { 0f, ErosionFeather, 1f };
-			star.scaleX = new[] { ErosionFeather, 1f, 0f };
+			star.scaleTimes = new[] { 0f, 0.3f, 1f };
+			star.scaleX = new[] { 0.3f, 1f, 0f };
 			star.scaleY = star.scaleX;
 			star.birthColor = new Color(1f, 0.149f, 0.3059f, 0.8235f);
 			star.colorTimes = new[] { 0f, 0.5f, 1f };
@@ -218,7 +217,7 @@ namespace KatarinaMod.Modules.LeagueVfx
 			glow.life = 0.35f;
 			glow.size = new Vector2(400f, 400f) * unit;
 			glow.scaleTimes = new[] { 0f, 0.2f, 1f };
-			glow.scaleX = new[] { ErosionFeather, 1f, 0f };
+			glow.scaleX = new[] { 0.3f, 1f, 0f };
 			glow.scaleY = glow.scaleX;
 			glow.birthColor = new Color(0.3333f, 0f, 0.498f, 0.3686f);
 			glow.colorTimes = new[] { 0f, 1f };
@@ -234,11 +233,11 @@ namespace KatarinaMod.Modules.LeagueVfx
 			// The roll is anywhere from -180 to 180 degrees, which covers a full turn.
 			cut.roll = 180f * Random.Range(-1f, 1f);
 			cut.start = 0.03f;
-			cut.life = ErosionFeather;
+			cut.life = 0.3f;
 			cut.size = new Vector2(220f * Random.Range(0.8f, 1f), 140f * Random.Range(1f, 2f)) * unit;
 			cut.scaleTimes = new[] { 0f, 0.35f, 0.65f, 1f };
 			cut.scaleX = new[] { 0.5f, 0.75f, 1f, 1.25f };
-			cut.scaleY = new[] { 2f, 1f, ErosionFeather, 0f };
+			cut.scaleY = new[] { 2f, 1f, 0.3f, 0f };
 			cut.birthColor = new Color(1f, 0.8f, 0.45f, 1f);
 			cut.colorTimes = new[] { 0f, 1f };
 			cut.colors = new[]
@@ -294,12 +293,12 @@ namespace KatarinaMod.Modules.LeagueVfx
 				ember.start = additive ? (i - 3) * 0.05f : 0.05f + i * 0.05f;
 				ember.position = position + Vector3.up * (40f * unit);
 				ember.direction = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward;
-				ember.life = ErosionFeather * Random.Range(0.5f, 1f);
+				ember.life = 0.3f * Random.Range(0.5f, 1f);
 				ember.size = new Vector2(110f * Random.Range(0.5f, 1.5f), 180f * Random.Range(0.5f, 1.5f)) * unit;
 				ember.scaleTimes = new[] { 0f, 0.2f, 1f };
 				ember.scaleX = new[] { 0.5f, 2f, 2f };
 				ember.scaleY = new[] { 0.5f, 1.2f, 1.7f };
-				ember.colorTimes = new[] { 0f, ErosionFeather, 0.8f, 0.9f, 1f };
+				ember.colorTimes = new[] { 0f, 0.3f, 0.8f, 0.9f, 1f };
 				ember.colors = additive
 					? new[]
 					{

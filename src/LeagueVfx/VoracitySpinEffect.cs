@@ -168,7 +168,7 @@ namespace KatarinaMod.Modules.LeagueVfx
             Vector3[] discLocal = BuildDisc(discHalfSize, out int[] discTriangles);
             Element spinBlack = AddDisc("Spin_Black", spinBlackMaterial, chest, discLocal, discTriangles, discHalfSize);
             spinBlack.start = GroundDelay;
-            spinBlack.life = Random.Range(0.24f, ErosionSoftness);
+            spinBlack.life = Random.Range(0.24f, 0.3f);
             spinBlack.alpha = SpinBlackAlpha;
             spinBlack.colorTimes = new float[] { 0f, 0.2f, 0.5f, 1f };
             spinBlack.colors = new Color[]             {
@@ -219,7 +219,7 @@ namespace KatarinaMod.Modules.LeagueVfx
             };
 
             Element spin = AddMesh("Spin", spinMaterial, chest, quadMesh);
-            spin.life = Random.Range(0.24f, ErosionSoftness);
+            spin.life = Random.Range(0.24f, 0.3f);
             spin.colorTimes = new float[] { 0f, 0.5f, 1f };
             spin.colors = new Color[]            {
                 new Color(0.619608f, 1f, 0.92549f, 0f),
