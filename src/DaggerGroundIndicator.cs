@@ -29,6 +29,8 @@ namespace KatarinaMod.Modules
         private const float groundOffset = 0.12f;
         // Ring line width in metres.
         private const float ringWidth = 0.15f;
+        // Seconds over which the ring, disc and progress ring fade in.
+        private const float revealTime = 0.15f;
         private const float pulseSpeed = 4f;
 
         // How far the sample ray starts above, and reaches below, the expected height.
@@ -286,7 +288,7 @@ namespace KatarinaMod.Modules
             }
 
             // Blur each ring around its circumference.
-            float[] quad = new float[segments];
+            float[] blurred = new float[segments];
             for (int pass = 0; pass < smoothingPasses; pass++)
             {
                 for (int ring = 1; ring <= fillRings; ring++)
@@ -296,11 +298,11 @@ namespace KatarinaMod.Modules
                         float left = heights[Index(ring, (segment - 1 + segments) % segments)];
                         float middle = heights[Index(ring, segment)];
                         float right = heights[Index(ring, (segment + 1) % segments)];
-                        quad[segment] = 0.25f * left + 0.5f * middle + 0.25f * right;
+                        blurred[segment] = 0.25f * left + 0.5f * middle + 0.25f * right;
                     }
                     for (int segment = 0; segment < segments; segment++)
                     {
-                        heights[Index(ring, segment)] = quad[segment];
+                        heights[Index(ring, segment)] = blurred[segment];
                     }
                 }
             }
@@ -464,24 +466,24 @@ namespace KatarinaMod.Modules
                 float angle = segment * Mathf.PI * 2f / segments;
                 // The progress ring sits at 1.5 × groundOffset (0.18 m), above the outline and
                 // disc, so it doesn't fight them.
-                float z = HeightAt(ringPosition, segment) + groundOffset * 1.5f;
+                float y = HeightAt(ringPosition, segment) + groundOffset * 1.5f;
                 progressPoints[segment] = new Vector3(
                     center.x + Mathf.Cos(angle) * currentRadius,
-                    z,
+                    y,
                     center.z + Mathf.Sin(angle) * currentRadius);
             }
             progress.SetPositions(progressPoints);
 
             Color color = progressColor;
             // Fades in over the first 0.15 s, the same reveal the outline and disc use.
-            color.a *= Mathf.Clamp01(age / ringWidth);
+            color.a *= Mathf.Clamp01(age / revealTime);
             progress.startColor = progress.endColor = color;
         }
 
         private void Update()
         {
             age += Time.deltaTime;
-            float reveal = Mathf.Clamp01(age / ringWidth);
+            float reveal = Mathf.Clamp01(age / revealTime);
             // Alpha factor swings between 0.5 and 1.0 with a period of 2π/4, about 1.57 s.
             float pulse = 0.75f + 0.25f * Mathf.Sin(age * pulseSpeed);
             Color faded = ringColor;
