@@ -279,7 +279,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                     // AlignBindPose the skin keeps its own bind pose.
                     if (AlignBindPose && Quaternion.Angle(baseRest.rotation, skinRest.rotation) > MaxRotationRebind)
                     {
-                        Vector3 offset = (Vector3)baseRest.GetColumn(3) - (Vector3)skinRest.GetColumn(3);
+                        Vector3 offset = baseRest.GetColumn(3) - skinRest.GetColumn(3);
                         jointMatrices[joint] = leagueToRenderer * Matrix4x4.Translate(offset);
                     }
                     else
@@ -415,7 +415,7 @@ namespace KatarinaMod.Modules.LeagueSkins
             // Checks the mapping by comparing the base League right hand, run through
             // leagueToRenderer, with Katarina's bound right hand. Gaps above 0.05 renderer units
             // are only logged, and the build still continues.
-            Vector3 predicted = (Vector3)(leagueToRenderer * baseSkeleton.rest[baseSkeleton.index["R_Hand"]]).GetColumn(3);
+            Vector3 predicted = (leagueToRenderer * baseSkeleton.rest[baseSkeleton.index["R_Hand"]]).GetColumn(3);
             Vector3 actual = baseBindposes.TryGetValue(hand, out Matrix4x4 bindpose)
                 ? (Vector3)bindpose.inverse.GetColumn(3)
                 : rendererTransform.InverseTransformPoint(hand.position);
