@@ -62,8 +62,8 @@ namespace KatarinaMod.Modules.LeagueSkins
             Bounds bounds = new Bounds();
             for (int target = 0; target < usedVertices.Count; target++)
             {
-                int source0 = usedVertices[target];
-                Vector3 point = baseToRenderer.MultiplyPoint3x4(baseMesh.positions[source0]);
+                int sourceVertex = usedVertices[target];
+                Vector3 point = baseToRenderer.MultiplyPoint3x4(baseMesh.positions[sourceVertex]);
                 source.positions[target] = point;
                 if (target == 0)
                 {
@@ -76,8 +76,8 @@ namespace KatarinaMod.Modules.LeagueSkins
 
                 for (int influence = 0; influence < 4; influence++)
                 {
-                    float weight = baseMesh.weights[source0 * 4 + influence];
-                    int localBone = baseMesh.boneIndices[source0 * 4 + influence];
+                    float weight = baseMesh.weights[sourceVertex * 4 + influence];
+                    int localBone = baseMesh.boneIndices[sourceVertex * 4 + influence];
                     // Zero weights and bone indices outside the influence table leave the slot as
                     // null with weight 0.
                     if (weight <= 0f || localBone >= baseSkeleton.influences.Length)

@@ -18,7 +18,7 @@ namespace KatarinaMod.Modules.LeagueSkins
         /// Scales source units down by 100 and mirrors X, e.g. (150, 20, 5) becomes (-1.5, 0.2,
         /// 0.05).
         /// </summary>
-        private static readonly Vector3 FbxToMesh = new Vector3(-0.01f, 0.01f, 0.01f);
+        private static readonly Vector3 LeagueToMesh = new Vector3(-0.01f, 0.01f, 0.01f);
 
         // Skins whose dagger material comes from the asset bundle
         internal static readonly Dictionary<string, KeyValuePair<int, string>> BundleSkins =
@@ -129,7 +129,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                 int offset = positions.Count;
                 for (int v = part.vertexStart; v < part.vertexStart + part.vertexCount; v++)
                 {
-                    positions.Add(Vector3.Scale(mesh.positions[v], FbxToMesh));
+                    positions.Add(Vector3.Scale(mesh.positions[v], LeagueToMesh));
                     // Normals get the same X mirror as positions, then are renormalised.
                     normals.Add(Vector3.Scale(mesh.normals[v], new Vector3(-1f, 1f, 1f)).normalized);
                     var uv = mesh.uvs[v];

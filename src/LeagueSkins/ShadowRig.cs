@@ -130,7 +130,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                 if (parent >= 0 && rig.dynamic[parent]) { rig.dynamic[i] = true; }
             }
             int[] baseNode = new int[count];
-            int[] moved = new int[count];
+            int[] anchorSource = new int[count];
             for (int i = 0; i < count; i++)
             {
                 rig.rest[i] = leagueToRenderer.MultiplyPoint3x4(skeleton.rest[i].GetColumn(3));
@@ -151,7 +151,7 @@ namespace KatarinaMod.Modules.LeagueSkins
                 // Walks up to the nearest mapped ancestor; -1 means none, and the fallback
                 // transform anchors the bone.
                 while (source >= 0 && !rig.mapped[source]) { source = skeleton.parents[source]; }
-                moved[i] = source;
+                anchorSource[i] = source;
                 Transform anchor = source >= 0 ? bodyBones[skeleton.names[source]] : fallback;
                 rig.anchors[i] = anchor;
                 Matrix4x4 bind;
@@ -192,8 +192,8 @@ namespace KatarinaMod.Modules.LeagueSkins
             {
                 // Each bone takes its anchor source's rotation, so unmapped helper bones match the
                 // ancestor they follow.
-                Quaternion parent = moved[i] >= 0 ? world[moved[i]] : Quaternion.identity;
-                rig.rotation[i] = Matrix4x4.Rotate(parent);
+                Quaternion sourceRotation = anchorSource[i] >= 0 ? world[anchorSource[i]] : Quaternion.identity;
+                rig.rotation[i] = Matrix4x4.Rotate(sourceRotation);
             }
             foreach (int i in rig.order)
             {

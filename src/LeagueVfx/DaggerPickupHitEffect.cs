@@ -384,8 +384,8 @@ namespace KatarinaMod.Modules.LeagueVfx
 			// Normalised age runs from 0 at the particle's start to 1 at the end of its life. A
 			// particle is drawn only while it is in [0, 1), so late starters stay hidden until
 			// their turn.
-			float age = (this.age - particle.start) / particle.life;
-			bool active = age >= 0f && age < 1f;
+			float normalizedAge = (age - particle.start) / particle.life;
+			bool active = normalizedAge >= 0f && normalizedAge < 1f;
 			if (particle.renderer.enabled != active)
 			{
 				particle.renderer.enabled = active;
@@ -409,11 +409,11 @@ namespace KatarinaMod.Modules.LeagueVfx
 			{
 				// A slice index from age. With 8 frames, age 0.4 gives slice 3. The clamp keeps
 				// age just under 1 from stepping past the last slice.
-				int frame = Mathf.Clamp((int)(age * particle.frames.Length), 0, particle.frames.Length - 1);
+				int frame = Mathf.Clamp((int)(normalizedAge * particle.frames.Length), 0, particle.frames.Length - 1);
 				particle.renderer.sharedMaterial = particle.frames[frame];
 			}
 
-			Color color = LeagueVfxAssets.Evaluate(age, particle.colorTimes, particle.colors)
+			Color color = LeagueVfxAssets.Evaluate(normalizedAge, particle.colorTimes, particle.colors)
 				* particle.birthColor;
 			color.r *= particle.brightness;
 			color.g *= particle.brightness;
@@ -422,8 +422,8 @@ namespace KatarinaMod.Modules.LeagueVfx
 			color.a = Mathf.Clamp01(color.a);
 			LeagueVfxAssets.SetColor(particle.renderer, particle.block, color);
 
-			float scaleX = LeagueVfxAssets.Evaluate(age, particle.scaleTimes, particle.scaleX);
-			float scaleY = LeagueVfxAssets.Evaluate(age, particle.scaleTimes, particle.scaleY);
+			float scaleX = LeagueVfxAssets.Evaluate(normalizedAge, particle.scaleTimes, particle.scaleX);
+			float scaleY = LeagueVfxAssets.Evaluate(normalizedAge, particle.scaleTimes, particle.scaleY);
 
 			Transform transform = particle.gameObject.transform;
 			transform.position = particle.position;
