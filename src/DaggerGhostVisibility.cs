@@ -335,7 +335,7 @@ namespace KatarinaMod.Modules
                 : null;
             if (!trigger)
             {
-                return 3f; // fallback when the projectile has no sphere collider
+                return Projectiles.pickupRadius; // fallback when the projectile has no sphere collider
             }
             return ScaledRadius(trigger);
         }

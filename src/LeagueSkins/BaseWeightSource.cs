@@ -25,7 +25,7 @@ namespace KatarinaMod.Modules.LeagueSkins
         {
             // A missing resource returns null rather than throwing, so callers must handle a null
             // source.
-            byte[] bytes = LeagueResources.Load("Base", "katarina.skn");
+            byte[] bytes = LeagueResources.Load(LeagueSkinBuilder.BaseFolder, LeagueSkinBuilder.BaseMeshFile);
             if (bytes == null)
             {
                 Debug.LogWarning("[Katarina LeagueSkins] Missing embedded base mesh, extra bones will stay rigid");
